@@ -1,0 +1,36 @@
+using System;
+using System.Speech.AudioFormat;
+using System.Runtime.InteropServices;
+
+class SampleBuffer : IDisposable
+{
+    unsafe
+    byte* m_buffer;
+
+    public int length;
+    public int offset;
+    public int bufferLength;
+
+    unsafe
+    private void delete()
+    {
+        Module1.delete(m_buffer);
+    }
+
+    // dispose
+    virtual unsafe protected void Dispose( [MarshalAs(UnmanagedType.U1)]bool disposing )
+    {
+        // When disposing is false nothing is freed, so m_buffer is released only through an
+        // explicit Dispose call.
+        if( disposing )        // Explicit disposal.
+        {
+            Module1.delete(m_buffer);
+        }
+    }
+
+    public void Dispose()
+    {
+        Dispose(true);
+        GC.SuppressFinalize(this);
+    }
+}

@@ -12,6 +12,23 @@ class SampleBuffer : IDisposable
     public int bufferLength;
 
     unsafe
+    public SampleBuffer(byte* data, int length)
+    {
+        m_buffer = (byte*)Module1.@new((ulong)length);
+        Buffer.MemoryCopy(data, m_buffer, length, length);
+        this.length = this.bufferLength = length;
+    }
+
+    unsafe
+    public int Read(byte[] buffer, int offset, int count)
+    {
+        int n = Math.Min(count, this.length - this.offset);
+        Marshal.Copy((IntPtr)(m_buffer + this.offset), buffer, offset, n);
+        this.offset += n;
+        return n;
+    }
+
+    unsafe
     private void delete()
     {
         Module1.delete(m_buffer);

@@ -2,6 +2,7 @@
 // recording devices the files named MID_PID in the folder WAVEIN_DIR, each hearing its bytes in real time, then silence.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -17,7 +18,7 @@ static unsafe class Module1
 
     record WaveIn(FileStream File, uint BytesPerSecond, WaveInProc Callback, IntPtr Instance)
     {
-        public ConcurrentQueue<IntPtr> Added = new ConcurrentQueue<IntPtr>();
+        public Queue<IntPtr> Added = new Queue<IntPtr>();
         public bool Started;
     }
 

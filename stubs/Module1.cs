@@ -1,5 +1,5 @@
-// Stand-in for what the module imports from Windows (user32, winmm) and the C++ runtime: windows are message queues,
-// recording devices the files named MID_PID in the folder WAVEIN_DIR, each hearing its bytes in real time, then silence.
+// Stand-in for user32, winmm and the C++ runtime: windows are message queues, record devices the files named
+// MID_PID in WAVEIN_DIR, each heard in real time, then silence.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,8 +1,8 @@
-// Stand-in for System.Speech's audio formats (System.Speech works on Windows only).
+// Stand-in for System.Speech's audio formats (Windows only).
 namespace System.Speech.AudioFormat;
 
-public enum AudioBitsPerSample { Eight = 8, Sixteen = 16 }
-public enum AudioChannel { Mono = 1, Stereo = 2 }
+public enum AudioBitsPerSample { Sixteen = 16 }
+public enum AudioChannel { Mono = 1 }
 
 public class SpeechAudioFormatInfo(int samplesPerSecond, AudioBitsPerSample bitsPerSample, AudioChannel channel)
 {

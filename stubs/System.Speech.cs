@@ -1,5 +1,5 @@
-// Stand-in for Windows' speech recognizer (System.Speech works on Windows only): it hears UTF-8 text, where a
-// zero byte is silence and a line is one utterance, and matches each line against its grammars' phrases.
+// Stand-in for System.Speech's recognizer (Windows only): it hears UTF-8 text, a zero byte as silence and a
+// line as one utterance, matched against its grammars' phrases.
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
@@ -11,7 +11,7 @@ using System.Threading;
 namespace System.Speech.Recognition;
 
 public enum RecognizeMode { Single, Multiple }
-public enum AudioSignalProblem { None, Noise, NoSignal, TooLoud, TooQuiet, TooFast, TooSlow }
+public enum AudioSignalProblem { None, Noise }
 
 public record Choices(params string[] Phrases);
 public record GrammarBuilder(Choices Choices) { public CultureInfo Culture { get; set; } }

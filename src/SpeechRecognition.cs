@@ -171,7 +171,7 @@ partial class SpeechRecognition : IDisposable
 
     public void Close()
     {
-        DeviceReadyTimer.Enabled = false;
+        DeviceReadyTimer?.Enabled = false;
 
         // Cleared before cancelling so that OnRecognizeCompleted, raised by the cancel, does not
         // restart the wake recognizer.

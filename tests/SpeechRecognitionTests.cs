@@ -51,4 +51,7 @@ public class SpeechRecognitionTests
 
     [Fact]
     public void LineWithoutLetterIsNoise() => Hear(SR_LANG.EN, "123\n", (0x8604, 1));
+
+    [Fact]
+    public void DisposeWithoutDevicePlugin() => new SpeechRecognition(IntPtr.Zero, SR_LANG.EN, IntPtr.Zero, 70, 80).Dispose();
 }

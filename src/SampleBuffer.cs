@@ -42,6 +42,7 @@ class SampleBuffer : IDisposable
         if( disposing )        // Explicit disposal.
         {
             Module1.delete(m_buffer);
+            m_buffer = null;
         }
     }
 

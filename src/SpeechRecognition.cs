@@ -78,6 +78,7 @@ partial class SpeechRecognition : IDisposable
             wakeUpRecognizer.SpeechRecognitionRejected -= SpeechRecognitionRejected;
             wakeUpRecognizer.AudioSignalProblemOccurred -= AudioSignalProblemOccurred;
             wakeUpRecognizer.UnloadAllGrammars();
+            wakeUpRecognizer.Dispose();
         }
         if (commandRecognizer != null)
         {
@@ -87,6 +88,7 @@ partial class SpeechRecognition : IDisposable
             commandRecognizer.SpeechRecognitionRejected -= SpeechRecognitionRejected;
             commandRecognizer.AudioSignalProblemOccurred -= AudioSignalProblemOccurred;
             commandRecognizer.UnloadAllGrammars();
+            commandRecognizer.Dispose();
         }
         if (DeviceReadyTimer != null)
         {

@@ -70,6 +70,8 @@ public class SpeechRecognitionEngine
 
     public void RecognizeAsyncCancel() => this.pass?.Cancel();
 
+    public void Dispose() => this.RecognizeAsyncCancel();
+
     void Recognize(RecognizeMode mode, CancellationToken cancel)
     {
         var line = new List<byte>();

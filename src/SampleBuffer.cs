@@ -1,5 +1,4 @@
 using System;
-using System.Speech.AudioFormat;
 using System.Runtime.InteropServices;
 
 class SampleBuffer : IDisposable
@@ -35,7 +34,7 @@ class SampleBuffer : IDisposable
     }
 
     // dispose
-    virtual unsafe protected void Dispose( [MarshalAs(UnmanagedType.U1)]bool disposing )
+    virtual unsafe protected void Dispose( bool disposing )
     {
         // When disposing is false nothing is freed, so m_buffer is released only through an
         // explicit Dispose call.

@@ -4,7 +4,6 @@ using System.Text;
 using System.Speech.Recognition;
 using System.Timers;
 using System.Threading;
-using System.Runtime.InteropServices;
 using System.Globalization;
 using System.Diagnostics;
 
@@ -296,7 +295,7 @@ partial class SpeechRecognition : IDisposable
     #endregion  Event functions
 
 
-    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+    protected virtual void Dispose(bool disposing)
     {
         // dx runs only on explicit disposal, never from a finalizer.
         if (disposing)            // Explicit disposal.

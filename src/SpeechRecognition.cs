@@ -92,7 +92,7 @@ partial class SpeechRecognition : IDisposable
         if (DeviceReadyTimer != null)
         {
             DeviceReadyTimer.Stop();
-            DeviceReadyTimer?.Dispose();
+            DeviceReadyTimer.Dispose();
         }
     }
 
@@ -207,7 +207,7 @@ partial class SpeechRecognition : IDisposable
     //This is called when Rejected
     public unsafe void OnSpeechRecognitionRejected(object sender, SpeechRecognitionRejectedEventArgs e)
     {
-        Debug.WriteLine("Recognized reject {0} {1}", e.Result.Confidence, e.Result.Text, null);
+        Debug.WriteLine("Recognized reject {0} {1}", e.Result.Confidence, e.Result.Text);
 
         // command reject indecate with SPEC_CMD=255. 
         if (sender == commandRecognizer && lastCMD == 0)
@@ -234,7 +234,7 @@ partial class SpeechRecognition : IDisposable
           e.RecognizerAudioPosition);
 
         // wParam carries the AudioSignalProblem enum value as an integer.
-        Module1.PostMessageW(this.hWnd, 0x8604u, (UIntPtr)(ulong)(int)e.AudioSignalProblem, this.userData);
+        Module1.PostMessageW(this.hWnd, 0x8604u, (UIntPtr)e.AudioSignalProblem, this.userData);
 
         Debug.WriteLine(diagnosticInfo.ToString());
     }
@@ -271,7 +271,7 @@ partial class SpeechRecognition : IDisposable
                     // timeout never both reach the host.
                     if (e.BabbleTimeout || e.InitialSilenceTimeout || e.Cancelled || e.Error!=null)
                     {
-                        Debug.WriteLine("Dong:{0} {1} {2} {3} ", e.BabbleTimeout, e.InitialSilenceTimeout, e.Cancelled, e.Error, null);
+                        Debug.WriteLine("Dong:{0} {1} {2} {3} ", e.BabbleTimeout, e.InitialSilenceTimeout, e.Cancelled, e.Error);
 
                         // command reject indecate with SPEC_CMD=255. 
                         Module1.PostMessageW(this.hWnd, 0x8603u, (UIntPtr)255, this.userData);

@@ -53,7 +53,7 @@ partial class SpeechRecognition
 
     public unsafe void OnSpeechRecognized(object sender, SpeechRecognizedEventArgs e)
     {
-        Debug.WriteLine("Recognized {0} {1}", e.Result.Confidence, e.Result.Text, null);
+        Debug.WriteLine("Recognized {0} {1}", e.Result.Confidence, e.Result.Text);
 
         if (sender == wakeUpRecognizer && e.Result.Confidence * 100 >= this.wakeupTH)
         {

@@ -28,9 +28,9 @@ partial class SpeechRecognition : IDisposable
     static string[][] CMDs = { twCMD, enCMD };
 
     SR_LANG language;
-    unsafe IntPtr hWnd;
-    unsafe IntPtr hDevNotify;
-    unsafe IntPtr userData;
+    IntPtr hWnd;
+    IntPtr hDevNotify;
+    IntPtr userData;
     CultureInfo cultureInfo;
     bool wakeUpRecognizerStarted = false, commandRecognizerStarted = false;
     bool Enabled;

@@ -61,7 +61,7 @@ partial class SpeechRecognition : IDisposable
     /// Close runs first so both recognizers and the audio stream stop before their handlers are
     /// detached and their grammars are unloaded.
     /// </summary>
-    unsafe private void dx()
+    unsafe private void Cleanup()
     {
         this.Close();
 
@@ -297,10 +297,10 @@ partial class SpeechRecognition : IDisposable
 
     protected virtual void Dispose(bool disposing)
     {
-        // dx runs only on explicit disposal, never from a finalizer.
+        // Cleanup runs only on explicit disposal, never from a finalizer.
         if (disposing)            // Explicit disposal.
         {
-            this.dx();
+            this.Cleanup();
         }
         // Else, we are being finalized by the GC.  No managed objects are 
         // still accessible so we are limited to releasing unmanaged resources.
